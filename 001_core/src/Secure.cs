@@ -34,6 +34,7 @@ namespace core
             RESPONCE result = RESPONCE.ERROR;
 
             EncryptMyData(sfile, dfile);
+            result = RESPONCE.OK;
 
             return result;
         }
@@ -43,6 +44,7 @@ namespace core
             RESPONCE result = RESPONCE.ERROR;
 
             DecryptMyData(file);
+            result = RESPONCE.OK;
             
             return result;
         }
@@ -52,6 +54,7 @@ namespace core
             RESPONCE result = RESPONCE.ERROR;
 
             DecryptMyData(sfile, dfile);
+            result = RESPONCE.OK;
 
             return result;
         }

@@ -1,0 +1,50 @@
+using System.IO;
+using core;
+using Xunit;
+
+namespace Tests
+{
+    public class SecureTests
+    {
+        const string Text = "S00600004844521B\r\nS1130000285F245F2212226A000424290008237C2A\r\n";
+
+        [Fact]
+        public void EncryptThenDecryptGivesTheSameText()
+        {
+            string plain = Path.GetTempFileName(), emot = Path.GetTempFileName(), back = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(plain, Text);
+                Secure secure = new Secure();
+                Assert.Equal(Secure.RESPONCE.OK, secure.EncryptData(plain, emot));
+                Assert.NotEqual(Text, File.ReadAllText(emot));
+                Assert.Equal(Secure.RESPONCE.OK, secure.DecryptData(emot, back));
+                Assert.Equal(Text, File.ReadAllText(back));
+            }
+            finally
+            {
+                File.Delete(plain); File.Delete(emot); File.Delete(back);
+            }
+        }
+
+        [Fact]
+        public void DecryptToNewFileThenDisposeDeletesIt()
+        {
+            string plain = Path.GetTempFileName(), emot = Path.GetTempFileName();
+            Secure secure = new Secure();
+            try
+            {
+                File.WriteAllText(plain, Text);
+                secure.EncryptData(plain, emot);
+                Assert.Equal(Secure.RESPONCE.OK, secure.DecryptData(emot));
+                Assert.Equal(Text, File.ReadAllText(secure.location));
+                secure.Dispose();
+                Assert.False(File.Exists(secure.location));
+            }
+            finally
+            {
+                secure.Dispose(); File.Delete(plain); File.Delete(emot);
+            }
+        }
+    }
+}
