@@ -4,6 +4,8 @@
 //   app         a controller on a serial line; prints the path to open
 //   xbee        an XBee radio with two controller nodes; prints the path to open
 //   tcp PORT    the network module on 127.0.0.1:PORT (0: any free port); prints the port
+//   boot [rev]  a controller in boot mode on a serial line, boot revision rev (default 1.2.0);
+//               prints the path to open and a line for each flash write
 // It runs until stopped.
 using System;
 using System.Threading;
@@ -33,8 +35,13 @@ namespace ScipDevice
                     Console.WriteLine(network.Port);
                     device = network;
                     break;
+                case "boot":
+                    SerialDevice boot = new SerialDevice(new BootController(args.Length > 1 ? args[1] : "1.2.0", 0x01, 0x12, "TANK MONITOR"));
+                    Console.WriteLine(boot.PortName);
+                    device = boot;
+                    break;
                 default:
-                    Console.Error.WriteLine("usage: ScipDevice app | xbee | tcp PORT");
+                    Console.Error.WriteLine("usage: ScipDevice app | xbee | tcp PORT | boot [rev]");
                     return 2;
             }
             using (device)
