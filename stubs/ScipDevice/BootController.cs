@@ -42,6 +42,7 @@ namespace ScipDevice
             if (!InBoot) return base.Answer(payload);
             int command = (payload[0] << 8) | payload[1];
             int argCount = payload.Length - 2;
+            bool blockInFlash = argCount >= 1 && payload[2] < FlashSize / BlockSize;   //For erase, checksum and blank check
             switch (command)
             {
                 case 0x20:
@@ -51,9 +52,7 @@ namespace ScipDevice
                 case 0x22:
                     return BootReply(FirmwareVersion);
                 case 0x23:
-                    if (argCount < 1 || payload[2] > 4) return new[] { NAK };
-                    BaudCode = payload[2];
-                    return new[] { ACK };
+                    return SetBaud(payload);
                 case 0x24:
                     if (argCount < 3) return new[] { NAK };
                     Address = (payload[2] << 16) | (payload[3] << 8) | payload[4];
@@ -78,18 +77,18 @@ namespace ScipDevice
                     bufferCount = 0;
                     return new[] { ACK };
                 case 0x2A:
-                    if (argCount < 1 || payload[2] >= FlashSize / BlockSize) return new[] { NAK };
+                    if (!blockInFlash) return new[] { NAK };
                     int start = payload[2] * BlockSize;
                     Array.Fill(Flash, (byte)0xFF, start, Math.Min(BlockSize, BootAreaStart - start));
                     return new[] { ACK };
                 case 0x2B:
-                    if (argCount < 1 || payload[2] >= FlashSize / BlockSize) return new[] { NAK };
+                    if (!blockInFlash) return new[] { NAK };
                     ushort s = 0;
                     for (int i = 0; i < BlockSize; i++) s += Flash[payload[2] * BlockSize + i];
                     ushort check = (ushort)~s, crc = (ushort)-s;
                     return BootReply((byte)check, (byte)(check >> 8), (byte)crc, (byte)(crc >> 8));
                 case 0x2C:
-                    if (argCount < 1 || payload[2] >= FlashSize / BlockSize) return new[] { NAK };
+                    if (!blockInFlash) return new[] { NAK };
                     return new[] { Array.TrueForAll(Flash[(payload[2] * BlockSize)..((payload[2] + 1) * BlockSize)], b => b == 0xFF) ? ACK : NAK };
                 default:
                     return new[] { UNK };

@@ -96,9 +96,7 @@ namespace ScipDevice
                 case 0x0102:
                     return Reply(FirmwareVersion, ScipVersion, DeviceType);
                 case 0x0103:
-                    if (argCount < 1 || payload[2] > 4) return new[] { NAK };
-                    BaudCode = payload[2];
-                    return new[] { ACK };
+                    return SetBaud(payload);
                 case 0x0120:
                     if (argCount < 1 || payload[2] >= ParameterCount) return new[] { NAK };
                     return Reply((byte)(Parameters[payload[2]] >> 8), (byte)Parameters[payload[2]]);
@@ -121,6 +119,16 @@ namespace ScipDevice
                 default:
                     return new[] { UNK };
             }
+        }
+
+        /// <summary>
+        /// Set baud, in the application and in the bootloader: code 0 to 4
+        /// </summary>
+        protected byte[] SetBaud(byte[] payload)
+        {
+            if (payload.Length < 3 || payload[2] > 4) return new[] { NAK };
+            BaudCode = payload[2];
+            return new[] { ACK };
         }
 
         /// <summary>
