@@ -7,6 +7,7 @@ namespace Tests
     public class SecureTests
     {
         const string Text = "S00600004844521B\r\nS1130000285F245F2212226A000424290008237C2A\r\n";
+        static readonly byte[] Binary = { 0xEF, 0xBB, 0xBF, 0x00, 0xFF, 0x80, 0xC3, 0x28, 0x0D };
 
         [Fact]
         public void EncryptThenDecryptGivesTheSameText()
@@ -20,6 +21,11 @@ namespace Tests
                 Assert.NotEqual(Text, File.ReadAllText(emot));
                 Assert.Equal(Secure.RESPONCE.OK, secure.DecryptData(emot, back));
                 Assert.Equal(Text, File.ReadAllText(back));
+
+                File.WriteAllBytes(plain, Binary);
+                secure.EncryptData(plain, emot);
+                secure.DecryptData(emot, back);
+                Assert.Equal(Binary, File.ReadAllBytes(back));
             }
             finally
             {
@@ -40,6 +46,11 @@ namespace Tests
                 Assert.Equal(Text, File.ReadAllText(secure.location));
                 secure.Dispose();
                 Assert.False(File.Exists(secure.location));
+
+                File.WriteAllBytes(plain, Binary);
+                secure.EncryptData(plain, emot);
+                secure.DecryptData(emot);
+                Assert.Equal(Binary, File.ReadAllBytes(secure.location));
             }
             finally
             {

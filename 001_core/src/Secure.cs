@@ -72,8 +72,8 @@ namespace core
             if (destFileName == null || destFileName == "")
                 throw new ArgumentNullException("fileNull");
 
-            FileStream sourceFile = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read);
-            FileStream destFile = new FileStream(destFileName, FileMode.Create, FileAccess.Write);
+            using FileStream sourceFile = new FileStream(sourceFileName, FileMode.Open, FileAccess.Read);
+            using FileStream destFile = new FileStream(destFileName, FileMode.Create, FileAccess.Write);
 
             using (AesManaged myAes = new AesManaged())
             {
@@ -100,7 +100,7 @@ namespace core
 
         void DecryptMyData(string fileName)
         {
-            FileStream sourceFile = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+            using FileStream sourceFile = new FileStream(fileName, FileMode.Open, FileAccess.Read);
 
             using (AesManaged myAes = new AesManaged())
             {
@@ -118,16 +118,15 @@ namespace core
                 sourceFile.Read(sourceBytes, 0, sourceBytes.Length);
                 sourceFile.Close();
                 MemoryStream ms = new MemoryStream(sourceBytes, 0, sourceBytes.Length);
-                CryptoStream cs = new CryptoStream(ms, Decryptor, CryptoStreamMode.Read);
+                using CryptoStream cs = new CryptoStream(ms, Decryptor, CryptoStreamMode.Read);
 
                 Random rg = new Random();
                 string randomName = Convert.ToString(rg.Next());
 
                 randomName += ".dat";
-                StreamWriter sw = new StreamWriter(File.Create(randomName));
-                StreamReader sr = new StreamReader(cs);
+                using FileStream sw = File.Create(randomName);
 
-                sw.Write(sr.ReadToEnd());
+                cs.CopyTo(sw);
                 sw.Flush();
                 sw.Close();
 
@@ -137,7 +136,7 @@ namespace core
 
         void DecryptMyData(string sfileName, string dfileName)
         {
-            FileStream sourceFile = new FileStream(sfileName, FileMode.Open, FileAccess.Read);
+            using FileStream sourceFile = new FileStream(sfileName, FileMode.Open, FileAccess.Read);
 
             using (AesManaged myAes = new AesManaged())
             {
@@ -155,12 +154,11 @@ namespace core
                 sourceFile.Read(sourceBytes, 0, sourceBytes.Length);
                 sourceFile.Close();
                 MemoryStream ms = new MemoryStream(sourceBytes, 0, sourceBytes.Length);
-                CryptoStream cs = new CryptoStream(ms, Decryptor, CryptoStreamMode.Read);
+                using CryptoStream cs = new CryptoStream(ms, Decryptor, CryptoStreamMode.Read);
                 
-                StreamWriter sw = new StreamWriter(File.Create(dfileName));
-                StreamReader sr = new StreamReader(cs);
+                using FileStream sw = File.Create(dfileName);
 
-                sw.Write(sr.ReadToEnd());
+                cs.CopyTo(sw);
                 sw.Flush();
                 sw.Close();
             }
