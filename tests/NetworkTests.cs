@@ -1,6 +1,9 @@
 using System.Collections;
 using System.IO.Ports;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using SCipStandard;
 using ScipDevice;
 using Xunit;
@@ -43,6 +46,43 @@ namespace Tests
 
                 main.clearNetworkComm();
                 Assert.False(main.isNetworkConnected);
+            }
+        }
+
+        [Fact]
+        public void RepliesSplitAcrossReadsOrFollowedByMoreBytes()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            SCipMain main = new SCipMain(new SerialPort());
+            try
+            {
+                main.setNetworkComm((IPEndPoint)listener.LocalEndpoint);
+                using (TcpClient peer = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = peer.GetStream();
+                    stream.ReadTimeout = 2000;
+                    byte[] reply = { 0x3A, 0x06, 6, 1, 2, 0x0F, 0x06 }, info = null;
+
+                    Task<Responce> split = Task.Run(() => main.GetInfo(out info));
+                    stream.ReadExactly(new byte[5]);
+                    stream.Write(reply, 0, 2);
+                    Thread.Sleep(100);                                  //The gap that splits the reply
+                    stream.Write(reply, 2, 4);
+                    Assert.Equal(Responce.ACK, split.Result);
+                    Assert.Equal(new byte[] { 6, 1, 2 }, info);
+
+                    Task<Responce> joined = Task.Run(() => main.GetInfo(out info));
+                    stream.ReadExactly(new byte[5]);
+                    stream.Write(reply, 0, reply.Length);
+                    Assert.Equal(Responce.ACK, joined.Result);
+                    Assert.Equal(new byte[] { 6, 1, 2 }, info);
+                }
+            }
+            finally
+            {
+                main.clearNetworkComm();
+                listener.Stop();
             }
         }
     }

@@ -50,6 +50,7 @@ namespace Tests
 
             int[] graph;
             Assert.Equal(Responce.ACK, main.GetGraphData(out graph));
+            Assert.Equal(8, graph.Length);
             Assert.Equal(0x0102, graph[0]);
             Assert.Equal(0x0102 + 16 * 7, graph[7]);
 

@@ -12,8 +12,8 @@ namespace DeviceLocator {
 
         /// <summary>
         /// Returns the COM port of the first listed device whose description has the prefix; later
-        /// matches are ignored. A failed device count gives NO_DEVICE_FOUND, and only a failed
-        /// device list gives ERROR.
+        /// matches are ignored. A failed device count gives NO_DEVICE_FOUND, and a failed device
+        /// list or a first match that cannot be opened gives ERROR.
         /// </summary>
         public STATUS FindDevice(out string portName) {
             FTDI _ftdi = new FTDI();
@@ -30,7 +30,7 @@ namespace DeviceLocator {
                     for (int i = 0; i < deviceCount; i++) {
                         bool isValidDevice = ftdiDeviceList[i].Description.StartsWith("Speed Tech");
                         if (isValidDevice) {
-                            _ftdi.OpenBySerialNumber(ftdiDeviceList[i].SerialNumber);
+                            if (_ftdi.OpenBySerialNumber(ftdiDeviceList[i].SerialNumber) != FTDI.FT_STATUS.FT_OK) { return STATUS.ERROR; }
                             string comPortName;
                             _ftdi.GetCOMPort(out comPortName);
                             // The device is closed again, and only the port name leaves this

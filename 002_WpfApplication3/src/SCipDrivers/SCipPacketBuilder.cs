@@ -172,14 +172,17 @@ namespace SCipDrivers {
                 }
             }
             else {
-                // The whole reply must arrive in one Read of at most 256 bytes within 2 seconds;
-                // no further read is made.
+                // A reply that starts with SCIP_START is read on until the count its size byte
+                // gives has come, each read within 2 seconds; bytes after its checksum are dropped.
                 byte[] tempBuffer = new byte[256];
                 networkStream.ReadTimeout = 2000;
-                int bytesRead;
+                int bytesRead, more;
                 try
                 {
                     bytesRead = networkStream.Read(tempBuffer, 0, tempBuffer.Length);
+                    while ((tempBuffer[0] == SCipPacketBuilder.Commands.SCIP_START) && (bytesRead < Math.Max((int)tempBuffer[1], 3)) &&
+                        ((more = networkStream.Read(tempBuffer, bytesRead, tempBuffer.Length - bytesRead)) > 0))
+                        bytesRead += more;
                 }
                 catch {
                     rxPacket = null;
@@ -201,17 +204,17 @@ namespace SCipDrivers {
                 {
                     if (tempBuffer[0] == SCipPacketBuilder.Commands.SCIP_START)
                     {
-                        // The checksum covers size minus 3 bytes from index 2 and is compared with
-                        // the last byte read, while the copy length comes from bytesRead. These
-                        // agree only when the read holds exactly one packet.
+                        // As on the serial path, size minus 3 payload bytes from index 2 (none for a
+                        // size below 3), then the checksum; a stream that closed before it ends in false.
+                        int payloadLength = Math.Max(tempBuffer[1] - 3, 0);
                         ChecksumCalc packetChecksum = new ChecksumCalc(tempBuffer[1]);
                         for (int i = 0; i < (tempBuffer[1] - 3); i++)
                         {
                             packetChecksum.AddToChecksum(tempBuffer[i + 2]);
                         }
-                        if (tempBuffer[bytesRead - 1] == packetChecksum.checksum) {
-                            rxPacket = new byte[bytesRead - 3];
-                            Array.Copy(tempBuffer, 2, rxPacket, 0, bytesRead - 3);
+                        if ((bytesRead > payloadLength + 2) && (tempBuffer[payloadLength + 2] == packetChecksum.checksum)) {
+                            rxPacket = new byte[payloadLength];
+                            Array.Copy(tempBuffer, 2, rxPacket, 0, payloadLength);
                             return true;
                         }
                     }

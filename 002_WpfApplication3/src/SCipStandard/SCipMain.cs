@@ -84,14 +84,17 @@ namespace SCipStandard
         public void setNetworkComm(IPEndPoint passing)
         {
             // A new TcpClient is made on every call. Calling this twice without clearNetworkComm
-            // replaces the fields and drops the reference to the earlier client.
+            // closes the earlier client once the new one is connected.
+            TcpClient previousClient = _workingClient;
             _workingClient = new TcpClient();                               //Get a new Client to start communication
             _workingEndPoint = passing;                                     //Store the End Point. Crafted from IP and Port #
             // Connect blocks until the connection is made and throws if it fails. The layer and
             // the connected flag are set only after this line and GetStream, so a failed connect
-            // leaves the previous transport selection unchanged.
-            _workingClient.Connect(passing);                                //Connect to the endpoint
+            // closes the new client and leaves the previous transport selection unchanged.
+            try { _workingClient.Connect(passing); }                        //Connect to the endpoint
+            catch { _workingClient.Close(); throw; }
             _workingStream = _workingClient.GetStream();                    //Create a new stream so we can send and recieve data
+            if (previousClient != null) previousClient.Close();
             SCipLayerUsed = SCipTransportLayers.NETWORK;                    //Determines whether we use the LAN for the next comm stuff
             _isNetworkConnected = true;                                     //Were in network mode so we're okay to have an open network comm
         }
@@ -559,7 +562,7 @@ namespace SCipStandard
                         //Return OK
                         if (data.Length == 16)
                         {
-                            passingIntArray = new int[data.Length];
+                            passingIntArray = new int[data.Length / 2];
 
                             // Each reading is two bytes, low byte first. For example, data[0]=0x34
                             // and data[1]=0x12 give 0x1234 = 4660. Only data[1] is shifted, and
@@ -607,7 +610,7 @@ namespace SCipStandard
                     {
                         // The decoded values sit in indexes 0 to 3, in the order given in the
                         // summary.
-                        passingIntArray = new int[data.Length];
+                        passingIntArray = new int[data.Length / 2];
 
                         passingIntArray[0] = ((data[1] << 8) | (data[0] & 0xff));
                         passingIntArray[1] = ((data[3] << 8) | (data[2] & 0xff));

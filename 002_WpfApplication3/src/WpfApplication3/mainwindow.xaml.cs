@@ -81,6 +81,8 @@ namespace WpfApplication3
             if (Device.bootConnected == false)
             {
                 System.Windows.MessageBox.Show("Error: Must be connected to a device in Boot Mode!");
+                connectButton_Click(null, null);
+                return;
             }
             MotResponce LT = LoadMotFile();
             
@@ -96,10 +98,10 @@ namespace WpfApplication3
                     // the port after a failed load.
                     connectButton_Click(null, null);
                     return;
-                // USER means the file dialog was cancelled; the connection is left open with no
-                // message.
+                // USER means the file dialog was cancelled; the connection is closed with no
+                // message, so the next Start connects afresh.
                 case MotResponce.USER:                 
-
+                    connectButton_Click(null, null);
                     return;
             }
 
@@ -149,12 +151,24 @@ namespace WpfApplication3
                 myPort.PortName = ret;
                 HideSerialControl();               
                 myPort.BaudRate = 9600;
-                myPort.Open();
+                try { myPort.Open(); }
+                catch (Exception ex)
+                {
+                    ShowSerialControl();
+                    System.Windows.MessageBox.Show("Error: Could not open " + ret + ": " + ex.Message);
+                    return;
+                }
                 if (LookForBootMode() == true)
                 {
                     
                     Device = new SCipStandard.ConnectedDevice();
-                    connectToBoot();
+                    if (connectToBoot() == false)
+                    {
+                        // Closes the port through the Disconnect branch, as a failed load does.
+                        connectButton_Click(null, null);
+                        statusLabel.Text = "Error: Boot Mode Not Acknowledged";
+                        return;
+                    }
                     statusLabel.Text = "Status: Ready";
                     startButton.IsEnabled = true;
                     // After boot mode is found the longer 1500 ms read timeout is used for the
@@ -293,7 +307,7 @@ namespace WpfApplication3
             Responce r = boot.Handshake();
             if (r != Responce.ACK) return (false);
             byte[] data;
-            if (boot.GetInfo(out data) == Responce.ACK)
+            if ((boot.GetInfo(out data) == Responce.ACK) && (data.Length >= 6))
             {
                 Device.ConnectBootDevice(ref data);
                 connectedLabel.Text = "Connected: " + Device.productBootTypeString + " BOOT MODE";
@@ -346,9 +360,8 @@ namespace WpfApplication3
                 core.Secure mySecure = new core.Secure();
                 try
                 {
-                    // The extension test is case sensitive, so a file named ".EMOT" is loaded as a
-                    // plain mot file without decrypting.
-                    if (extension == ".emot")
+                    // The extension test ignores case, so a file named ".EMOT" is decrypted too.
+                    if (string.Equals(extension, ".emot", StringComparison.OrdinalIgnoreCase))
                     {
                     // need to decrypt
                         try
@@ -406,11 +419,11 @@ namespace WpfApplication3
             if (uf.ProgressTicker<0)
             {
                 uf.ProgressUpdated -= new UpdateFirmware.ProgressUpdatedEventHandler(updater_ProgressUpdated);
-                connectButton_Click(null, null);
+                this.Dispatcher.Invoke(new Action(() => connectButton_Click(null, null)));
             }
             UpdateProgressDelegate updatePbDelegate = new UpdateProgressDelegate(updateProgressMethod);
-            // Invoke marshals the value to the UI thread, since the event may be raised from
-            // another thread.
+            // Invoke marshals the disconnect above and the value to the UI thread, since the event
+            // may be raised from another thread.
             this.Dispatcher.Invoke(updatePbDelegate, new Object[] { newNumber });
         }
 
@@ -468,7 +481,7 @@ namespace WpfApplication3
                     core.Secure mySecure = new core.Secure();
                     try
                     {
-                        if (extension == ".emot")
+                        if (string.Equals(extension, ".emot", StringComparison.OrdinalIgnoreCase))
                         {
                             // need to decrypt
                             try
@@ -505,6 +518,12 @@ namespace WpfApplication3
                         mySecure.Dispose();
                     }
 
+                    if (status != UpdateFirmware.Status.LOAD_OK)
+                    {
+                        System.Windows.MessageBox.Show("Error: Could not read the firmware file header");
+                        return;
+                    }
+
                     // create new temp file
                     string NewFileText;
 
@@ -522,6 +541,7 @@ namespace WpfApplication3
 
 
                     System.IO.File.Copy(FileName, saveFileDlg.FileName, true);
+                    System.IO.File.Delete(FileName);
                     System.Windows.MessageBox.Show("All Done");
                     
                     
