@@ -2,7 +2,6 @@ using System.Collections;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using SCipStandard;
 using ScipDevice;
@@ -50,7 +49,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RepliesSplitAcrossReadsOrFollowedByMoreBytes()
+        public async Task RepliesSplitAcrossReadsOrFollowedByMoreBytes()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -67,15 +66,15 @@ namespace Tests
                     Task<Responce> split = Task.Run(() => main.GetInfo(out info));
                     stream.ReadExactly(new byte[5]);
                     stream.Write(reply, 0, 2);
-                    Thread.Sleep(100);                                  //The gap that splits the reply
+                    await Task.Delay(100);                              //The gap that splits the reply
                     stream.Write(reply, 2, 4);
-                    Assert.Equal(Responce.ACK, split.Result);
+                    Assert.Equal(Responce.ACK, await split);
                     Assert.Equal(new byte[] { 6, 1, 2 }, info);
 
                     Task<Responce> joined = Task.Run(() => main.GetInfo(out info));
                     stream.ReadExactly(new byte[5]);
                     stream.Write(reply, 0, reply.Length);
-                    Assert.Equal(Responce.ACK, joined.Result);
+                    Assert.Equal(Responce.ACK, await joined);
                     Assert.Equal(new byte[] { 6, 1, 2 }, info);
                 }
             }
