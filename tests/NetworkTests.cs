@@ -2,6 +2,7 @@ using System.Collections;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using SCipStandard;
 using ScipDevice;
@@ -49,7 +50,7 @@ namespace Tests
         }
 
         [Fact]
-        public async Task RepliesSplitAcrossReadsOrFollowedByMoreBytes()
+        public void RepliesSplitAcrossReadsOrFollowedByMoreBytes()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -63,18 +64,18 @@ namespace Tests
                     stream.ReadTimeout = 2000;
                     byte[] reply = { 0x3A, 0x06, 6, 1, 2, 0x0F, 0x06 }, info = null;
 
-                    Task<Responce> split = Task.Run(() => main.GetInfo(out info));
+                    Task<Responce> split = Task.Factory.StartNew(() => main.GetInfo(out info), TaskCreationOptions.LongRunning);
                     stream.ReadExactly(new byte[5]);
                     stream.Write(reply, 0, 2);
-                    await Task.Delay(100);                              //The gap that splits the reply
+                    Thread.Sleep(100);                                  //The gap that splits the reply
                     stream.Write(reply, 2, 4);
-                    Assert.Equal(Responce.ACK, await split);
+                    Assert.Equal(Responce.ACK, split.Result);
                     Assert.Equal(new byte[] { 6, 1, 2 }, info);
 
-                    Task<Responce> joined = Task.Run(() => main.GetInfo(out info));
+                    Task<Responce> joined = Task.Factory.StartNew(() => main.GetInfo(out info), TaskCreationOptions.LongRunning);
                     stream.ReadExactly(new byte[5]);
                     stream.Write(reply, 0, reply.Length);
-                    Assert.Equal(Responce.ACK, await joined);
+                    Assert.Equal(Responce.ACK, joined.Result);
                     Assert.Equal(new byte[] { 6, 1, 2 }, info);
                 }
             }
