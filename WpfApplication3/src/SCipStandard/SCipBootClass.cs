@@ -45,13 +45,13 @@ namespace SCipStandard
         public Responce Handshake()
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x20);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_HANDSHAKE);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetBootResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -71,7 +71,7 @@ namespace SCipStandard
         public Responce SetAddress(byte addressLow, byte addressMid, byte addressHigh)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x24);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_SET_ADDRESS_PTR);
             comm.Add(addressHigh);
             comm.Add(addressMid);
             comm.Add(addressLow);
@@ -81,7 +81,7 @@ namespace SCipStandard
             byte[] data;
             if (comm.SendCommandAndGetBootResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -100,7 +100,7 @@ namespace SCipStandard
         public Responce GetInfo(out byte[] dataPacket)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x21);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_PRODUCT_INFO);
             byte[] commToSend = comm.buildPacket();
 
 
@@ -123,7 +123,7 @@ namespace SCipStandard
         public Responce GetRev(out byte[] dataPacket)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x22);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_REV);
             byte[] commToSend = comm.buildPacket();
 
 
@@ -146,7 +146,7 @@ namespace SCipStandard
         public Responce ReadAddress(ref int address)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x25);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_GET_ADDRESS_PTR);
             byte[] commToSend = comm.buildPacket();
 
 
@@ -172,14 +172,14 @@ namespace SCipStandard
         public Responce SetBaudRate(BAUD_RATES rate)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x23);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_SET_BAUD);
             comm.Add(rate);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetBootResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -197,14 +197,14 @@ namespace SCipStandard
         public Responce EraseFlashBlock(byte block)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x2A);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_ERASE_BLOCK);
             comm.Add(block);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetBootResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -222,14 +222,14 @@ namespace SCipStandard
         public Responce BlankCheckBlock(byte block)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x2C);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_BLANK_CHECK_BLOCK);
             comm.Add(block);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetBootResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -248,7 +248,7 @@ namespace SCipStandard
         public Responce FillBuffer(List<byte>data, int totalCount)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x27);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_FILL_BUFFER);
             int numBytesWritten;
             foreach (byte dataByte in data)
             {
@@ -285,13 +285,13 @@ namespace SCipStandard
         public Responce ResetBufferPtrs()
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x29);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_RESET_BUFFER);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetBootResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -309,7 +309,7 @@ namespace SCipStandard
         public Responce WriteBuffer(ref int bytesWritten)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x28);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_WRITE_BUFFER);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
@@ -341,7 +341,7 @@ namespace SCipStandard
         public Responce WriteBigBuffer(ref int bytesWritten)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x28);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_WRITE_BUFFER);
             byte[] commToSend = comm.buildPacket();
             int check;
 
@@ -376,7 +376,7 @@ namespace SCipStandard
         public Responce GetBlockChecksum( byte block, ref int blockCheck, ref int blockCrc)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x2B);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_GET_BLOCK_CRC16);
             comm.Add(block);
             byte[] commToSend = comm.buildPacket();
 
@@ -398,13 +398,13 @@ namespace SCipStandard
         public Responce ResetDevice()
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x26);
+            comm.AddCommand(SCipPacketBuilder.BootCommands.BOOT_RESET);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetBootResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }

@@ -183,15 +183,15 @@ namespace SCipStandard
  
 
             SCipPacketBuilder comm = getCommClass();
-            comm.AddCommand(0x107);
+            comm.AddCommand(SCipPacketBuilder.Commands.HANDSHAKE);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             // A false return from the send means no valid reply came back, which is reported as
-            // ERROR. A valid reply with any first byte other than 6 is reported as NAK.
+            // ERROR. A valid reply with any first byte other than ACK is reported as NAK.
             if (comm.SendCommandAndGetResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -210,13 +210,13 @@ namespace SCipStandard
 
 
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort, SCipTransportLayers.XBEE);
-            comm.AddCommand(0x107);
+            comm.AddCommand(SCipPacketBuilder.Commands.HANDSHAKE);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetResponce(ref commToSend, out data, sendTo))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -236,23 +236,23 @@ namespace SCipStandard
         public Responce GetInfo(out byte[] dataPacket)
         {
             SCipPacketBuilder comm = getCommClass();
-            comm.AddCommand(0x102);
+            comm.AddCommand(SCipPacketBuilder.Commands.PRODUCT_INFO);
             byte[] commToSend = comm.buildPacket();
 
             
                 if (comm.SendCommandAndGetResponce(commToSend, out dataPacket))      //Returns the command and device ack
                 {
-                    // Any first byte except 21 or 9 counts as a valid info reply, and the whole
+                    // Any first byte except NAK or UNK counts as a valid info reply, and the whole
                     // reply is handed back in dataPacket. On every failure path dataPacket is null
                     // and NAK is returned; this overload never returns ERROR.
-                    if (dataPacket[0] != 21 && dataPacket[0] != 9)                                      //Wanted responce. That means the unit is talking back
+                    if (dataPacket[0] != SCipPacketBuilder.Replys.NAK && dataPacket[0] != SCipPacketBuilder.Replys.UNK)                                      //Wanted responce. That means the unit is talking back
                     {
                         return Responce.ACK;
                     }
                 
                 }
 
-                    // Reached both when the send fails and when the reply starts with 21 or 9. The
+                    // Reached both when the send fails and when the reply starts with NAK or UNK. The
                     // out value is forced to null in both cases, so callers must null-check before
                     // reading [0].
                     dataPacket = null;
@@ -268,13 +268,13 @@ namespace SCipStandard
         public Responce GetInfo(out byte[] dataPacket, XbeeStandard.XbeeNode sendTo)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort, SCipTransportLayers.XBEE);
-            comm.AddCommand(0x102);
+            comm.AddCommand(SCipPacketBuilder.Commands.PRODUCT_INFO);
             byte[] commToSend = comm.buildPacket();
 
 
             if (comm.SendCommandAndGetResponce(ref commToSend, out dataPacket, sendTo))      //Returns the command and device ack
             {
-                if (dataPacket[0] != 21 && dataPacket[0] != 9)                                      //Wanted responce. That means the unit is talking back
+                if (dataPacket[0] != SCipPacketBuilder.Replys.NAK && dataPacket[0] != SCipPacketBuilder.Replys.UNK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -296,7 +296,7 @@ namespace SCipStandard
         public Responce GetParameter(ConnectedDevice.Parameters parameter, out byte[] dataPacket)
         {
             SCipPacketBuilder comm = getCommClass();
-            comm.AddCommand(0x120);
+            comm.AddCommand(SCipPacketBuilder.Commands.GET_PARAMETER);
             comm.Add(Convert.ToByte(parameter));
             byte[] commToSend = comm.buildPacket();
 
@@ -324,7 +324,7 @@ namespace SCipStandard
         public Responce GetParameterViaIndex(byte parameter, out byte[] values)
         {
             SCipPacketBuilder comm = getCommClass();
-            comm.AddCommand(0x120);
+            comm.AddCommand(SCipPacketBuilder.Commands.GET_PARAMETER);
             comm.Add(parameter);
             byte[] commToSend = comm.buildPacket();
 
@@ -349,7 +349,7 @@ namespace SCipStandard
         public Responce GetParameterViaIndex(byte parameter, out byte[] values, XbeeStandard.XbeeNode sendTo)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort, SCipTransportLayers.XBEE);
-            comm.AddCommand(0x120);
+            comm.AddCommand(SCipPacketBuilder.Commands.GET_PARAMETER);
             comm.Add(parameter);
             byte[] commToSend = comm.buildPacket();
 
@@ -374,7 +374,7 @@ namespace SCipStandard
         public Responce SetParameter(ConnectedDevice.Parameters parameter, int value)
         {
             SCipPacketBuilder comm = getCommClass();
-            comm.AddCommand(0x121);
+            comm.AddCommand(SCipPacketBuilder.Commands.SET_PARAMETER);
             comm.Add(Convert.ToByte(parameter));
             // Big-endian here, while the graph and limit replies below are decoded little-endian.
             // The byte order differs by direction, so keep each one as it is.
@@ -386,7 +386,7 @@ namespace SCipStandard
             byte[] data;
             if (comm.SendCommandAndGetResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -410,7 +410,7 @@ namespace SCipStandard
             short valueInShort = (short)value;
 
             SCipPacketBuilder comm = getCommClass();
-            comm.AddCommand(0x121);
+            comm.AddCommand(SCipPacketBuilder.Commands.SET_PARAMETER);
             comm.Add(parameter);
             comm.Add(((valueInShort >> 8) & 0xff));
             comm.Add((valueInShort & 0xff));
@@ -420,7 +420,7 @@ namespace SCipStandard
             byte[] data;
             if (comm.SendCommandAndGetResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -441,7 +441,7 @@ namespace SCipStandard
             short valueInShort = (short)value;
 
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort, SCipTransportLayers.XBEE);
-            comm.AddCommand(0x121);
+            comm.AddCommand(SCipPacketBuilder.Commands.SET_PARAMETER);
             comm.Add(parameter);
             comm.Add(((valueInShort >> 8) & 0xff));
             comm.Add((valueInShort & 0xff));
@@ -451,7 +451,7 @@ namespace SCipStandard
             byte[] data;
             if (comm.SendCommandAndGetResponce(ref commToSend, out data, sendTo))      //Returns the command and device ack
             {
-                if (data[0] != 21 && data[0] != 9)      //we don't want NAK or Error. Only ACK
+                if (data[0] != SCipPacketBuilder.Replys.NAK && data[0] != SCipPacketBuilder.Replys.UNK)      //we don't want NAK or Error. Only ACK
                 {
                     return Responce.ACK;
                 }
@@ -549,7 +549,7 @@ namespace SCipStandard
         public Responce GetGraphData(out int[] passingIntArray)
         {
             SCipPacketBuilder comm = getCommClass();
-            comm.AddCommand(0x130);
+            comm.AddCommand(SCipPacketBuilder.Commands.GET_DATA);
             byte[] commToSend = comm.buildPacket();
             
                 byte[] data;            
@@ -597,7 +597,7 @@ namespace SCipStandard
         public Responce GetLimitSettings(out int[] passingIntArray)
         {
             SCipPacketBuilder comm = getCommClass();
-            comm.AddCommand(0x131);
+            comm.AddCommand(SCipPacketBuilder.Commands.GET_LIMIT_SETTINGS);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
@@ -634,25 +634,25 @@ namespace SCipStandard
         public Responce SetBaudRate(int rate)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort);
-            comm.AddCommand(0x103);
+            comm.AddCommand(SCipPacketBuilder.Commands.SET_BAUD);
 
             //Check our baud rate
             switch (rate)
             {
                 case 9600:
-                    rate = 0;
+                    rate = SCipPacketBuilder.BAUD_RATES.BAUD_9600;
                     break;
                 case 19200:
-                    rate = 1;
+                    rate = SCipPacketBuilder.BAUD_RATES.BAUD_19200;
                     break;
                 case 38400:
-                    rate = 2;
+                    rate = SCipPacketBuilder.BAUD_RATES.BAUD_38400;
                     break;
                 case 57600:
-                    rate = 3;
+                    rate = SCipPacketBuilder.BAUD_RATES.BAUD_57600;
                     break;
                 case 115000:
-                    rate = 4;
+                    rate = SCipPacketBuilder.BAUD_RATES.BAUD_115000;
                     break;
                 default:
                     // Returns before anything is sent, so an unlisted rate leaves the device
@@ -665,11 +665,11 @@ namespace SCipStandard
 
 
             byte[] data;
-            // Both a failed exchange and a reply other than 6 give NAK here; ERROR is reserved for
+            // Both a failed exchange and a reply other than ACK give NAK here; ERROR is reserved for
             // an unlisted rate.
             if (comm.SendCommandAndGetResponce(commToSend, out data))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                    
                     return Responce.ACK;
@@ -682,20 +682,20 @@ namespace SCipStandard
 
 
         /// <summary>
-        /// Sends command 0x6666 with one error code to an XBee node. A reply byte of 6 means the
+        /// Sends command 0x6666 with one error code to an XBee node. A reply of ACK means the
         /// device accepted it.
         /// </summary>
         public Responce ThrowFakeError(byte error, XbeeStandard.XbeeNode sendTo)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort, SCipTransportLayers.XBEE);
-            comm.AddCommand(0x6666);
+            comm.AddCommand(SCipPacketBuilder.Commands.THROW_FAKE_ERROR);
             comm.Add(error);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetResponce(ref commToSend, out data, sendTo))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
@@ -712,14 +712,14 @@ namespace SCipStandard
         public Responce ClearFakeError(byte error, XbeeStandard.XbeeNode sendTo)
         {
             SCipPacketBuilder comm = new SCipPacketBuilder(workingPort, SCipTransportLayers.XBEE);
-            comm.AddCommand(0x4444);
+            comm.AddCommand(SCipPacketBuilder.Commands.CLEAR_FAKE_ERROR);
             comm.Add(error);
             byte[] commToSend = comm.buildPacket();
 
             byte[] data;
             if (comm.SendCommandAndGetResponce(ref commToSend, out data, sendTo))      //Returns the command and device ack
             {
-                if (data[0] == 6)                                      //Wanted responce. That means the unit is talking back
+                if (data[0] == SCipPacketBuilder.Replys.ACK)                                      //Wanted responce. That means the unit is talking back
                 {
                     return Responce.ACK;
                 }
