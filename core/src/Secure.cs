@@ -21,7 +21,7 @@ namespace core
             ERROR
         }
 
-        static readonly byte[] horseplay =
+        static readonly byte[] encryptionKey =
             {
                 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
                 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
@@ -77,7 +77,7 @@ namespace core
 
             using (AesManaged myAes = new AesManaged())
             {
-                myAes.Key = horseplay;
+                myAes.Key = encryptionKey;
 
                 ICryptoTransform Encryptor = myAes.CreateEncryptor(myAes.Key, myAes.IV);
                 CryptoStream cs = new CryptoStream(destFile, Encryptor, CryptoStreamMode.Write);
@@ -104,12 +104,11 @@ namespace core
 
             using (AesManaged myAes = new AesManaged())
             {
-                myAes.Key = horseplay;
+                myAes.Key = encryptionKey;
 
                 byte[] ivBytes = new byte[16];
-                int temp = (int)sourceFile.Length - 16;
 
-                sourceFile.Position = temp;
+                sourceFile.Position = sourceFile.Length - 16;
                 sourceFile.Read(ivBytes, 0, 16);
                 myAes.IV = ivBytes;
                 sourceFile.Position = 0;
@@ -124,11 +123,11 @@ namespace core
                 string randomName = Convert.ToString(rg.Next());
 
                 randomName += ".dat";
-                using FileStream sw = File.Create(randomName);
+                using FileStream destFile = File.Create(randomName);
 
-                cs.CopyTo(sw);
-                sw.Flush();
-                sw.Close();
+                cs.CopyTo(destFile);
+                destFile.Flush();
+                destFile.Close();
 
                 location = randomName;
             }
@@ -140,12 +139,11 @@ namespace core
 
             using (AesManaged myAes = new AesManaged())
             {
-                myAes.Key = horseplay;
+                myAes.Key = encryptionKey;
 
                 byte[] ivBytes = new byte[16];
-                int temp = (int)sourceFile.Length - 16;
 
-                sourceFile.Position = temp;
+                sourceFile.Position = sourceFile.Length - 16;
                 sourceFile.Read(ivBytes, 0, 16);
                 myAes.IV = ivBytes;
                 sourceFile.Position = 0;
@@ -156,11 +154,11 @@ namespace core
                 MemoryStream ms = new MemoryStream(sourceBytes, 0, sourceBytes.Length);
                 using CryptoStream cs = new CryptoStream(ms, Decryptor, CryptoStreamMode.Read);
                 
-                using FileStream sw = File.Create(dfileName);
+                using FileStream destFile = File.Create(dfileName);
 
-                cs.CopyTo(sw);
-                sw.Flush();
-                sw.Close();
+                cs.CopyTo(destFile);
+                destFile.Flush();
+                destFile.Close();
             }
         }
     }
