@@ -84,10 +84,10 @@ namespace WpfApplication3
                 connectButton_Click(null, null);
                 return;
             }
-            MotResponce LT = LoadMotFile();
+            MotResponce loadResult = LoadMotFile();
             
 
-            switch (LT)
+            switch (loadResult)
             {
                 
                 case MotResponce.OK:
@@ -531,12 +531,10 @@ namespace WpfApplication3
                     // file, replacing it if it already exists.
                     string FileName = System.IO.Path.GetTempFileName();
                     NewFileText = model + "\r\n" + version + "\r\n";
-                    int inttext = customer;
                     // Codes are written as two upper-case hex digits, for example customer 10
                     // gives "<Customer:0A>".
-                    NewFileText = NewFileText + "<Customer:" + inttext.ToString("X2")+">\r\n";
-                    inttext = product;
-                    NewFileText = NewFileText + "<Product:" + inttext.ToString("X2") + ">\r\n";
+                    NewFileText = NewFileText + "<Customer:" + customer.ToString("X2")+">\r\n";
+                    NewFileText = NewFileText + "<Product:" + product.ToString("X2") + ">\r\n";
                     updater.WriteToFile(FileName, NewFileText);
 
 
