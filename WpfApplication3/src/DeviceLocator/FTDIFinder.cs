@@ -31,12 +31,10 @@ namespace DeviceLocator {
                         bool isValidDevice = ftdiDeviceList[i].Description.StartsWith("Speed Tech");
                         if (isValidDevice) {
                             if (_ftdi.OpenBySerialNumber(ftdiDeviceList[i].SerialNumber) != FTDI.FT_STATUS.FT_OK) { return STATUS.ERROR; }
-                            string comPortName;
-                            _ftdi.GetCOMPort(out comPortName);
+                            _ftdi.GetCOMPort(out portName);
                             // The device is closed again, and only the port name leaves this
                             // method.
                             _ftdi.Close();
-                            portName = comPortName;
                             return STATUS.DEVICE_FOUND;
                         }
                     }

@@ -16,7 +16,7 @@ namespace FirmwareUpgradeResources
     #region unionDef
     /// <summary>
     /// Word overlays both bytes: on a little-endian machine Byte2 is its low byte and Byte1 its
-    /// high byte, so Word 0x1234 gives Byte2 0x12? No: Byte2 0x34 and Byte1 0x12.
+    /// high byte, so Word 0x1234 gives Byte2 0x34 and Byte1 0x12.
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
     internal struct byteArray

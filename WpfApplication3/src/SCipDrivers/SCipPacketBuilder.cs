@@ -452,7 +452,7 @@ namespace SCipDrivers {
         }
 
         public ChecksumCalc() {
-            Checksum = (byte)0;
+            Checksum = 0;
         }
                     
         internal ChecksumCalc(byte startValue) {
@@ -461,7 +461,7 @@ namespace SCipDrivers {
 
         internal void AddToChecksum(byte dataToAdd) {
             Checksum += dataToAdd;
-            Checksum = (byte)(Checksum & (byte)0xFF);
+            Checksum = (byte)(Checksum & 0xFF);
         }
     }
 }
